@@ -13,8 +13,8 @@ internal sealed record ToolResult(
     string? ErrorCode = null,
     string? ErrorMessage = null)
 {
-    public static ToolResult Success(string summary, object data, bool undo = false, params string[] warnings)
-        => new("succeeded", summary, data, warnings, undo);
+    public static ToolResult Success(string summary, object data, bool changedDocument = false, params string[] warnings)
+        => new("succeeded", summary, data, warnings, changedDocument);
     /// <summary>
     /// The message is stored both as Summary and as ErrorMessage, so a reader of either field sees
     /// it.
