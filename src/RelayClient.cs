@@ -122,13 +122,14 @@ internal sealed class RelayClient : IDisposable
     }
     private async Task ConnectAndReadAsync(CancellationToken cancellationToken)
     {
-        var pipe = new NamedPipeClientStream(".", PipeName(), PipeDirection.InOut, PipeOptions.Asynchronous);
+        var pipe = new NamedPipeClientStream(".", PipeName(), PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
         // Stored before connecting so Dispose or RefreshInstance can break a pending connect.
         _pipe = pipe;
         await pipe.ConnectAsync(5000, cancellationToken).ConfigureAwait(false);
-        // The pipe must be owned by the current Windows user; otherwise another account's server
-        // would receive the secret-derived proof.
-        try { VerifyServerOwner(pipe); }
+        // The pipe must be owned by the current user; otherwise another account's server would
+        // receive the secret-derived proof. CurrentUserOnly refuses such a server on every system;
+        // the owner check reads Windows ACLs, so it runs only on Windows.
+        try { if (OperatingSystem.IsWindows()) VerifyServerOwner(pipe); }
         catch
         {
             pipe.Dispose();

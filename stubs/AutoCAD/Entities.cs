@@ -30,10 +30,12 @@ public sealed class Line(Point3d start, Point3d end) : Entity
     private protected override string DxfName => "LINE";
 }
 
-public sealed class Circle(Point3d center, Vector3d normal, double radius) : Entity
+public sealed class Circle : Entity
 {
-    public Point3d Center { get; private set; } = center;
-    public double Radius { get; private set; } = radius;
+    // Circles lie parallel to the XY plane here, so the normal is not kept.
+    public Circle(Point3d center, Vector3d normal, double radius) => (Center, Radius) = (center, radius);
+    public Point3d Center { get; private set; }
+    public double Radius { get; private set; }
     public override Extents3d GeometricExtents => new(new(Center.X - Radius, Center.Y - Radius, Center.Z), new(Center.X + Radius, Center.Y + Radius, Center.Z));
     public override void TransformBy(Matrix3d transform) => (Center, Radius) = (Center.TransformBy(transform), Radius * transform.Scale);
     private protected override string DxfName => "CIRCLE";
