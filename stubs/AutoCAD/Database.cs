@@ -101,7 +101,7 @@ public enum UnitsValue { Undefined = 0, Inches = 1, Millimeters = 4 }
 
 public readonly struct Handle(long value)
 {
-    public long Value { get; } = value;
+    internal long Value { get; } = value;
     public override string ToString() => Value.ToString("X");
 }
 
@@ -144,10 +144,10 @@ public sealed class LayerTable : DBObject, IEnumerable<ObjectId>
 public sealed class LayerTableRecord : DBObject
 {
     public string Name { get; set; } = "";
-    public bool IsOff { get; set; }
-    public bool IsFrozen { get; set; }
-    public bool IsLocked { get; set; }
-    public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
+    public bool IsOff { get; }
+    public bool IsFrozen { get; }
+    public bool IsLocked { get; }
+    public Color Color { get; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
 }
 
 public sealed class BlockTableRecord : DBObject, IEnumerable<ObjectId>
@@ -172,13 +172,13 @@ public static class SymbolUtilityServices
 public sealed class ViewTableRecord : IDisposable
 {
     public Point2d CenterPoint { get; set; }
-    public Point3d Target { get; set; }
-    public Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
+    public Point3d Target { get; }
+    public Vector3d ViewDirection { get; } = Vector3d.ZAxis;
     public double Width { get; set; }
     public double Height { get; set; }
-    public double ViewTwist { get; set; }
-    public bool PerspectiveEnabled { get; set; }
-    public string Name { get; set; } = "";
+    public double ViewTwist { get; }
+    public bool PerspectiveEnabled { get; }
+    public string Name { get; } = "";
     internal ViewTableRecord Copy() => (ViewTableRecord)MemberwiseClone();
     public void Dispose() { }
 }
