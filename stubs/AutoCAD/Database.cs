@@ -45,8 +45,8 @@ public sealed class Database
     internal void Remove(DBObject value) => _objects.Remove(value.Handle.Value);
     private Extents3d Extents()
     {
-        var boxes = ((BlockTableRecord)Find(ModelSpaceId)!).Select(id => ((Entity)Find(id)!).GeometricExtents).ToList();
-        return boxes.Count == 0 ? new(Point3d.Origin, Point3d.Origin) : Extents3d.Of(boxes.SelectMany(box => new[] { box.MinPoint, box.MaxPoint }));
+        var corners = ((BlockTableRecord)Find(ModelSpaceId)!).Select(id => ((Entity)Find(id)!).GeometricExtents).SelectMany(box => new[] { box.MinPoint, box.MaxPoint }).ToList();
+        return corners.Count == 0 ? new(Point3d.Origin, Point3d.Origin) : Extents3d.Of(corners);
     }
 }
 
