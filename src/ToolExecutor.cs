@@ -164,7 +164,10 @@ internal static class ToolExecutor
             foreach (var definition in entities.EnumerateArray())
             {
                 var entity = BuildEntity(definition);
-                ApplyCommonProperties(entity, definition, layerTable);
+                // An entity that never reaches the drawing is disposed here, not left to the
+                // finalizer.
+                try { ApplyCommonProperties(entity, definition, layerTable); }
+                catch { entity.Dispose(); throw; }
                 var id = block.AppendEntity(entity);
                 // Each entity is appended to model space before registering it with the
                 // transaction, so that an abort discards it together with the others.
@@ -397,7 +400,7 @@ internal static class ToolExecutor
     /// Blank and non-string items are dropped; a missing or non-array property gives an empty set,
     /// which disables that filter.
     /// </summary>
-    private static HashSet<string> StringSet(JsonElement source, string name) => source.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Array ? value.EnumerateArray().Select(item => (item.GetString() ?? "").ToUpperInvariant()).Where(item => item.Length > 0).ToHashSet(StringComparer.OrdinalIgnoreCase) : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    private static HashSet<string> StringSet(JsonElement source, string name) => source.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Array ? value.EnumerateArray().Where(item => item.ValueKind == JsonValueKind.String).Select(item => (item.GetString() ?? "").ToUpperInvariant()).Where(item => item.Length > 0).ToHashSet(StringComparer.OrdinalIgnoreCase) : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
     private static string[] RequiredStrings(JsonElement source, string name, int maximum)
     {
@@ -451,7 +454,7 @@ internal static class ToolExecutor
     /// </summary>
     private static bool Bool(JsonElement source, string name, bool fallback = false) => source.TryGetProperty(name, out var value) && value.ValueKind is JsonValueKind.True or JsonValueKind.False ? value.GetBoolean() : fallback;
 
-    private static int Int(JsonElement source, string name, int fallback) => source.TryGetProperty(name, out var value) && value.TryGetInt32(out var number) ? number : fallback;
+    private static int Int(JsonElement source, string name, int fallback) => source.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var number) ? number : fallback;
 
     private static double Double(JsonElement source, string name, double fallback = 0) => source.TryGetProperty(name, out var value) && value.TryGetDouble(out var number) ? number : fallback;
 

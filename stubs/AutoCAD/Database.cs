@@ -113,7 +113,7 @@ public readonly struct ObjectId
     public bool IsNull => Handle.Value == 0;
 }
 
-public abstract class DBObject
+public abstract class DBObject : IDisposable
 {
     public Handle Handle { get; internal set; }
     internal Database? Database { get; set; }
@@ -121,6 +121,8 @@ public abstract class DBObject
     public void Erase() => IsErased = true;
     // A shallow copy holds the earlier state, since members are replaced, never changed in place.
     internal DBObject Copy() => (DBObject)MemberwiseClone();
+    // Nothing unmanaged stands behind an object here.
+    public void Dispose() { }
 }
 
 public sealed class LayerTable : DBObject, IEnumerable<ObjectId>
