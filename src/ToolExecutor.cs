@@ -28,7 +28,7 @@ internal static class ToolExecutor
         };
     }
 
-    private static Autodesk.AutoCAD.ApplicationServices.Document RequireDocument() =>
+    private static Document RequireDocument() =>
         Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument ?? throw new InvalidOperationException("AutoCAD 没有活动图纸");
 
     private static ToolResult GetDocumentState()
@@ -46,7 +46,6 @@ internal static class ToolExecutor
             layers.Add(new { name = layer.Name, isOff = layer.IsOff, isFrozen = layer.IsFrozen, isLocked = layer.IsLocked, colorIndex = layer.Color.ColorIndex });
         }
 
-        object extents = SafeExtents(database);
         return ToolResult.Success("已读取 AutoCAD 图纸状态", new
         {
             activeFileName = Path.GetFileName(document.Name),
@@ -55,7 +54,7 @@ internal static class ToolExecutor
             space = database.TileMode ? "model" : "paper",
             currentLayer = ((LayerTableRecord)transaction.GetObject(database.Clayer, OpenMode.ForRead)).Name,
             isModified = Convert.ToInt32(Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("DBMOD")) != 0,
-            extents,
+            extents = SafeExtents(database),
             layers
         });
     }
@@ -92,7 +91,7 @@ internal static class ToolExecutor
         using var transaction = document.Database.TransactionManager.StartOpenCloseTransaction();
         // Ids of erased objects are skipped, and selected objects that are not entities are
         // dropped.
-        var entities = selection.Value.GetObjectIds().Select(id => transaction.GetObject(id, OpenMode.ForRead, false) as Entity).Where(entity => entity is not null).Select(entity => (object)DescribeEntity(entity!)).ToArray();
+        var entities = selection.Value.GetObjectIds().Select(id => transaction.GetObject(id, OpenMode.ForRead, false) as Entity).Where(entity => entity is not null).Select(entity => DescribeEntity(entity!)).ToArray();
         return ToolResult.Success($"已读取 {entities.Length} 个选择实体", new { entities });
     }
 
@@ -319,7 +318,7 @@ internal static class ToolExecutor
             Line line => new { start = Point(line.StartPoint), end = Point(line.EndPoint), length = line.Length },
             Circle circle => new { center = Point(circle.Center), radius = circle.Radius },
             Arc arc => new { center = Point(arc.Center), radius = arc.Radius, startAngleDegrees = Degrees(arc.StartAngle), endAngleDegrees = Degrees(arc.EndAngle) },
-            Polyline polyline => new { closed = polyline.Closed, length = polyline.Length, points = Enumerable.Range(0, polyline.NumberOfVertices).Select(index => (object)Point(polyline.GetPoint3dAt(index))).ToArray() },
+            Polyline polyline => new { closed = polyline.Closed, length = polyline.Length, points = Enumerable.Range(0, polyline.NumberOfVertices).Select(index => Point(polyline.GetPoint3dAt(index))).ToArray() },
             DBText text => new { position = Point(text.Position), text = text.TextString, height = text.Height, rotationDegrees = Degrees(text.Rotation) },
             MText text => new { position = Point(text.Location), text = text.Contents, height = text.TextHeight, width = text.Width },
             _ => null
@@ -343,7 +342,7 @@ internal static class ToolExecutor
     private static Entity ResolveEntity(Database database, Transaction transaction, string value, OpenMode mode)
     {
         if (!long.TryParse(value, System.Globalization.NumberStyles.HexNumber, null, out var numeric)) throw new InvalidOperationException("Handle 无效：" + value);
-        var id = database.GetObjectId(false, new Autodesk.AutoCAD.DatabaseServices.Handle(numeric), 0);
+        var id = database.GetObjectId(false, new Handle(numeric), 0);
         // A null id, an erased object or a non-entity object all end in the same "not found"
         // error, so one bad handle aborts the whole batch and the transaction is never committed.
         if (!id.IsNull && transaction.GetObject(id, mode, false) is Entity entity) return entity;
