@@ -206,8 +206,8 @@ internal sealed class RelayClient : IDisposable
                     null, System.Globalization.DateTimeStyles.RoundtripKind);
                 // Clone detaches the arguments from the document, which is disposed after this
                 // message; missing arguments become an empty object.
-                var arguments = payload.TryGetProperty("arguments", out var a)
-                    ? a.Clone()
+                var arguments = payload.TryGetProperty("arguments", out var argumentsValue)
+                    ? argumentsValue.Clone()
                     : JsonDocument.Parse("{}").RootElement.Clone();
                 // The ack is sent before queuing, so the server always sees the ack ahead of the
                 // result.
@@ -216,7 +216,7 @@ internal sealed class RelayClient : IDisposable
                 break;
             case "client.cancel":
                 // An unknown id stays in the set; only a later command with that id removes it.
-                if (payload.TryGetProperty("commandId", out var c)) _cancelled[c.GetString() ?? ""] = 1;
+                if (payload.TryGetProperty("commandId", out var commandIdValue)) _cancelled[commandIdValue.GetString() ?? ""] = 1;
                 break;
             case "heartbeat":
                 await SendEnvelopeAsync("heartbeat", new { cadInstanceId = _instanceId }, cancellationToken).ConfigureAwait(false);
